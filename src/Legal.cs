@@ -1,4 +1,5 @@
 using System;
+using L = NeotrieDistribution.Localization;
 using System.IO;
 using System.Reflection;
 using System.Security.Cryptography;

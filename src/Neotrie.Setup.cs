@@ -158,6 +158,7 @@ namespace NeotrieDistribution
         /// text.
         /// </summary>
         public static string Translate(string spanish) { return Language == "en" && English.TryGetValue(spanish, out string text) ? text : spanish; }
+        public static string T(string spanish) => Translate(spanish);
         /// <summary>
         /// A missing or unreadable file, or any value other than "es" or "en", leaves the language
         /// detected from the UI culture.

@@ -1,4 +1,5 @@
 using System;
+using L = NeotrieDistribution.Localization;
 using System.Collections.Generic;
 using System.IO;
 using System.Net.Http;
@@ -84,6 +85,10 @@ public static class Tests {
             // A network failure while fetching must leave the existing installation readable.
             Engine.ClientFactory=()=>new HttpClient(new ResponseHandler(new byte[0],0,true));Reject(()=>Engine.Fetch(System.Threading.CancellationToken.None).GetAwaiter().GetResult(),"server unavailable");Assert(Engine.ReadState(install).current!=null,"offline installation available");
             var manifest=System.Text.Encoding.UTF8.GetBytes(Engine.Json.Serialize(r2));Engine.ClientFactory=()=>new HttpClient(new ResponseHandler(manifest,manifest.Length,false));Assert(Engine.Fetch(System.Threading.CancellationToken.None).GetAwaiter().GetResult().build==275,"manifest fetch and validation");
+            // A manifest whose package lies on another host fails validation as a whole.
+            r2.url="https://example.com/neotrie/downloads/windows/b.zip";var foreign=System.Text.Encoding.UTF8.GetBytes(Engine.Json.Serialize(r2));Engine.ClientFactory=()=>new HttpClient(new ResponseHandler(foreign,foreign.Length,false));Reject(()=>Engine.Fetch(System.Threading.CancellationToken.None).GetAwaiter().GetResult(),"manifest with a foreign package host");
+            // A sibling whose name only starts with the root's name is still outside it.
+            var outside=Directory.CreateDirectory(install+"-other").FullName;Reject(()=>Engine.DeleteOwned(install,outside),"delete outside root");Assert(Directory.Exists(outside),"folder outside root kept");
             File.WriteAllText(report,"PASS: "+passed+" checks. Installation, update, rollback, corrupt hash, ZIP traversal, cancellation, state recovery, URL validation.\r\n");
         } catch(Exception exception) { File.WriteAllText(report,"FAIL: "+exception); Environment.ExitCode=1; }
         finally { Engine.ClientFactory=()=>new HttpClient(); Engine.DeleteOwned(Path.GetDirectoryName(root),root); }

@@ -1,4 +1,5 @@
 using System;
+using L = NeotrieDistribution.Localization;
 using System.Diagnostics;
 using System.Drawing;
 using System.IO;
