@@ -48,10 +48,10 @@ namespace NeotrieDistribution
                     string remover = Path.Combine(Path.GetTempPath(), "Neotrie-remove-" + Guid.NewGuid().ToString("N") + ".exe");
                     File.Copy(Application.ExecutablePath, remover); Process.Start(remover, "--remove"); return;
                 }
-                string installRoot = Path.Combine(Engine.Root, "NeotrieLauncher.exe");
+                string installPath = Path.Combine(Engine.Root, "NeotrieLauncher.exe");
                 // Any location other than the install path counts as installer mode, including
                 // running the installed file under a differently cased path.
-                bool installer = !string.Equals(Path.GetFullPath(Application.ExecutablePath), installRoot, StringComparison.OrdinalIgnoreCase);
+                bool installer = !string.Equals(Path.GetFullPath(Application.ExecutablePath), installPath, StringComparison.OrdinalIgnoreCase);
                 if (installer)
                 {
                     if (!Localization.Setup()) return;
@@ -59,9 +59,9 @@ namespace NeotrieDistribution
                     // Saved before the launcher starts, so its Load() picks up the language chosen
                     // in setup.
                     Localization.Save();
-                    if (File.Exists(installRoot))
+                    if (File.Exists(installPath))
                     {
-                        Version current = new Version(FileVersionInfo.GetVersionInfo(installRoot).FileVersion), embedded = Assembly.GetExecutingAssembly().GetName().Version;
+                        Version current = new Version(FileVersionInfo.GetVersionInfo(installPath).FileVersion), embedded = Assembly.GetExecutingAssembly().GetName().Version;
                         // An installed copy that is equal or newer is left untouched. Shortcuts
                         // and registration are still rewritten below.
                         if (current < embedded)
@@ -75,19 +75,19 @@ namespace NeotrieDistribution
                                 if (!launcherClosed) throw new Exception(Localization.Translate("Cierra el lanzador de Neotrie antes de actualizarlo."));
                                 try
                                 {
-                                    File.Copy(Application.ExecutablePath, installRoot + ".new", true);
+                                    File.Copy(Application.ExecutablePath, installPath + ".new", true);
                                     // The copy is staged as ".new" first, then swapped in. The
                                     // replaced launcher is kept as ".previous".
-                                    File.Replace(installRoot + ".new", installRoot, installRoot + ".previous");
+                                    File.Replace(installPath + ".new", installPath, installPath + ".previous");
                                 }
                                 finally { update.ReleaseMutex(); }
                             }
                         }
                     }
-                    else File.Copy(Application.ExecutablePath, installRoot);
+                    else File.Copy(Application.ExecutablePath, installPath);
                     Legal.SaveAcceptance(Engine.Root);
                     Register(null);
-                    Process.Start(installRoot);
+                    Process.Start(installPath);
                     return;
                 }
                 bool owned;
