@@ -106,7 +106,7 @@ namespace NeotrieDistribution
             string[] folders = { Environment.GetFolderPath(Environment.SpecialFolder.DesktopDirectory), Environment.GetFolderPath(Environment.SpecialFolder.Programs) };
             // WScript.Shell is bound late through COM. Both objects are released for each folder
             // in finally, even if setting a property fails.
-            foreach (string folder in folders) { Directory.CreateDirectory(folder); Type t = Type.GetTypeFromProgID("WScript.Shell"); object s = Activator.CreateInstance(t); object link = t.InvokeMember("CreateShortcut", System.Reflection.BindingFlags.InvokeMethod, null, s, new object[] { Path.Combine(folder, "Neotrie.lnk") }); try { link.GetType().InvokeMember("TargetPath", System.Reflection.BindingFlags.SetProperty, null, link, new object[] { target }); link.GetType().InvokeMember("WorkingDirectory", System.Reflection.BindingFlags.SetProperty, null, link, new object[] { Engine.Root }); link.GetType().InvokeMember("Save", System.Reflection.BindingFlags.InvokeMethod, null, link, null); } finally { Marshal.FinalReleaseComObject(link); Marshal.FinalReleaseComObject(s); } }
+            foreach (string folder in folders) { Directory.CreateDirectory(folder); Type t = Type.GetTypeFromProgID("WScript.Shell"); object shell = Activator.CreateInstance(t); object link = t.InvokeMember("CreateShortcut", System.Reflection.BindingFlags.InvokeMethod, null, shell, new object[] { Path.Combine(folder, "Neotrie.lnk") }); try { link.GetType().InvokeMember("TargetPath", System.Reflection.BindingFlags.SetProperty, null, link, new object[] { target }); link.GetType().InvokeMember("WorkingDirectory", System.Reflection.BindingFlags.SetProperty, null, link, new object[] { Engine.Root }); link.GetType().InvokeMember("Save", System.Reflection.BindingFlags.InvokeMethod, null, link, null); } finally { Marshal.FinalReleaseComObject(link); Marshal.FinalReleaseComObject(shell); } }
             // DisplayVersion falls back to a fixed launcher label when no version is given.
             // NoModify and NoRepair hide those actions in the Windows app list.
             using (RegistryKey k = Registry.CurrentUser.CreateSubKey(Key)) { k.SetValue("DisplayName", "Neotrie"); k.SetValue("Publisher", "GalleRio"); k.SetValue("DisplayVersion", version ?? "Launcher 1.0.6"); k.SetValue("UninstallString", "\"" + target + "\" --uninstall"); k.SetValue("InstallLocation", Engine.Root); k.SetValue("DisplayIcon", target); k.SetValue("NoModify", 1); k.SetValue("NoRepair", 1); }
@@ -180,15 +180,15 @@ namespace NeotrieDistribution
         {
                 Form f = new Form { ClientSize = new Size(600, 370), StartPosition = FormStartPosition.CenterScreen, FormBorderStyle = FormBorderStyle.FixedDialog, MaximizeBox = false, MinimizeBox = false, Font = new Font("Segoe UI", 10) };
                 Branding.Apply(f, new Rectangle(23, 14, 50, 50));
-                Label h = new Label { Name = "productTitle", Bounds = new Rectangle(82, 23, 280, 32), Font = new Font("Segoe UI", 16, FontStyle.Bold) };
-                Label l = new Label { Bounds = new Rectangle(25, 65, 550, 115) };
+                Label title = new Label { Name = "productTitle", Bounds = new Rectangle(82, 23, 280, 32), Font = new Font("Segoe UI", 16, FontStyle.Bold) };
+                Label description = new Label { Bounds = new Rectangle(25, 65, 550, 115) };
                 ComboBox language = Picker(); language.SetBounds(370, 20, 165, 28);
-                Button ok = new Button { Name = "install", Bounds = new Rectangle(315, 320, 120, 32), DialogResult = DialogResult.OK, Enabled = false }, c = new Button { Bounds = new Rectangle(445, 320, 120, 32), DialogResult = DialogResult.Cancel };
+                Button ok = new Button { Name = "install", Bounds = new Rectangle(315, 320, 120, 32), DialogResult = DialogResult.OK, Enabled = false }, cancel = new Button { Bounds = new Rectangle(445, 320, 120, 32), DialogResult = DialogResult.Cancel };
                 LinkLabel licence = new LinkLabel { Bounds = new Rectangle(25, 185, 300, 28) };
                 LinkLabel privacy = new LinkLabel { Bounds = new Rectangle(340, 185, 220, 28) };
                 CheckBox accept = new CheckBox { Name = "acceptLicence", Bounds = new Rectangle(25, 220, 550, 50), Checked = false };
                 Label record = new Label { Bounds = new Rectangle(25, 275, 550, 40) };
-                Action refresh = () => { f.Text = ProductName; h.Text = ProductName; l.Text = Translate("Instalar el lanzador de Neotrie para este usuario y crear accesos directos.\n\nEl juego se descargará al pulsar Instalar Neotrie. Necesitas conexión a Internet."); ok.Text = Translate("Instalar"); c.Text = Translate("Cancelar"); };
+                Action refresh = () => { f.Text = ProductName; title.Text = ProductName; description.Text = Translate("Instalar el lanzador de Neotrie para este usuario y crear accesos directos.\n\nEl juego se descargará al pulsar Instalar Neotrie. Necesitas conexión a Internet."); ok.Text = Translate("Instalar"); cancel.Text = Translate("Cancelar"); };
                 Action legalRefresh = () => { licence.Text = Legal.Label(false); privacy.Text = Legal.Label(true); accept.Text = Language == "es" ? "He leído y acepto las condiciones de licencia de Neotrie." : "I have read and accept the Neotrie licence terms."; record.Text = Language == "es" ? "La aceptación se guarda en este ordenador. Puedes leer los documentos sin conexión." : "Acceptance is saved on this computer. Documents can be read offline."; };
                 accept.CheckedChanged += delegate { ok.Enabled = accept.Checked; };
                 licence.LinkClicked += delegate { Legal.Show(f, false); };
@@ -196,7 +196,7 @@ namespace NeotrieDistribution
                 // Changing the language clears acceptance, so the terms must be accepted again in
                 // the language now shown.
                 language.SelectedIndexChanged += delegate { Language = language.SelectedIndex == 0 ? "es" : "en"; accept.Checked = false; refresh(); legalRefresh(); };
-                f.Controls.AddRange(new Control[] { h, language, l, licence, privacy, accept, record, ok, c }); f.AcceptButton = ok; f.CancelButton = c; refresh(); legalRefresh();
+                f.Controls.AddRange(new Control[] { title, language, description, licence, privacy, accept, record, ok, cancel }); f.AcceptButton = ok; f.CancelButton = cancel; refresh(); legalRefresh();
                 // A second guard besides the disabled button: an OK close without acceptance is
                 // cancelled.
                 f.FormClosing += delegate (object sender, FormClosingEventArgs e) { if (f.DialogResult == DialogResult.OK && !accept.Checked) e.Cancel = true; };
