@@ -72,7 +72,7 @@ public class Window:Form {
   installed.Text=state.current==null?L.T("Neotrie todavía no está instalado."):L.T("Instalada: ")+state.current.release.version+" · build "+state.current.release.build;
   // Rollback is offered only when the previous version's executable still exists on disk, not
   // merely when the state records it.
-  play.Enabled=!busy&&state.current!=null;rollback.Enabled=!busy&&state.previous!=null&&System.IO.File.Exists(Engine.Exe(Engine.Root,state.previous));
+  play.Enabled=!busy&&state.current!=null;rollback.Enabled=!busy&&state.previous!=null&&File.Exists(Engine.Exe(Engine.Root,state.previous));
   update.Text=state.current==null?L.T("Instalar Neotrie"):L.T("Actualizar");
   // Update stays disabled while offline or when the server's release is not newer than the
   // installed one.
