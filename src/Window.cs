@@ -108,8 +108,8 @@ public class Window:Form {
    // InstallZip runs on a worker thread with the same token, so cancelling can still stop it after
    // the download has finished. The state it returns replaces the one held here only when it
    // succeeds.
-   status.Text=L.T("Verificando y preparando la instalación…");State updated=await Task.Run(delegate{return Engine.InstallZip(Engine.Root,zip,remote,cts.Token);});
-   state=updated;status.Text=L.T("Neotrie está listo. Pulsa Jugar.");Program.Register(state.current.release.version);
+   status.Text=L.T("Verificando y preparando la instalación…");state=await Task.Run(delegate{return Engine.InstallZip(Engine.Root,zip,remote,cts.Token);});
+   status.Text=L.T("Neotrie está listo. Pulsa Jugar.");Program.Register(state.current.release.version);
   }
   catch(OperationCanceledException){status.Text=L.T("Operación cancelada. La versión instalada se conserva.");}
   catch(Exception ex){Error(ex);}
